@@ -334,7 +334,7 @@ namespace Solveria.Addon.Element
             }
         }
 
-        private ElementId CreateModelText(string text, FamilyItemFactory factory, SketchPlane sketchPlane, Document familyDoc)
+        private ElementId CreateModelText(string text, Autodesk.Revit.Creation.FamilyItemFactory factory, SketchPlane sketchPlane, Document familyDoc)
         {
             var modelText = factory.NewModelText(text, null, sketchPlane, new XYZ(0, 0, 0), HorizontalAlign.Center, 2 * EXTRUSION);
             modelText.Subcategory = familyDoc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel).SubCategories.get_Item(ETICS_CATEGORY_TAG);
