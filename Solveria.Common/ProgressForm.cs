@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -33,7 +34,7 @@ namespace Solveria.Common
         public void SetValue(int value, int maximum)
         {
             bar.Maximum = maximum;
-            bar.Value = System.Math.Min(value, maximum);
+            bar.Value = Math.Min(value, maximum);
             percentage.Text = string.Format(format, maximum > 0 ? 100 * bar.Value / maximum : 0);
             Refresh();
         }

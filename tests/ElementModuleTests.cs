@@ -57,6 +57,7 @@ namespace Tests
             Assert.Equal(0.3 * 0.2, instance.Symbol.LookupParameter("Area").AsDouble() * METRES_PER_FOOT * METRES_PER_FOOT, 9);
             Assert.Equal(3 / METRES_PER_FOOT, instance.Location.Point.Z, 9);
             Assert.Equal(Math.PI / 2, instance.Location.Rotation);
+            Assert.Empty(System.Windows.Forms.Application.OpenForms); // the progress window closed with the batch
         }
 
         [Fact]
