@@ -156,7 +156,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class Categories
     {
-        private readonly Category genericModels = new Category("Generic Models");
+        private readonly Category genericModels = new Category();
 
         public Category get_Item(BuiltInCategory categoryId) =>
             categoryId == BuiltInCategory.OST_GenericModel ? genericModels : throw new ArgumentException(categoryId.ToString());
@@ -167,12 +167,6 @@ namespace Autodesk.Revit.DB
 
     public class Category
     {
-        internal Category(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
     }
 
@@ -180,7 +174,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<string, Category> categories = new Dictionary<string, Category>();
 
-        internal void Add(string name) => categories[name] = new Category(name);
+        internal void Add(string name) => categories[name] = new Category();
 
         public Category get_Item(string key) => categories[key];
 

@@ -9,9 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public enum HorizontalAlign
     {
-        Left,
         Center,
-        Right,
     }
 
     public class FamilyParameter
@@ -21,7 +19,7 @@ namespace Autodesk.Revit.DB
             Name = name;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
         internal object Value { get; set; }
     }
 

@@ -53,7 +53,6 @@ namespace Autodesk.Revit.UI
     public enum Result
     {
         Succeeded,
-        Failed,
     }
 
     public interface IExternalApplication

@@ -13,7 +13,7 @@ namespace SolveRia_Common_CS.Handlers.Element.Definitions
     {
         private readonly string value;
 
-        public TStringId(string value)
+        private TStringId(string value)
         {
             this.value = value;
         }
