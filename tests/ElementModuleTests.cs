@@ -36,6 +36,15 @@ namespace Tests
             return info;
         }
 
+        /// <summary>
+        /// Gives the type one more layer, of its first layer's width and material.
+        /// </summary>
+        private static void RepeatFirstLayer(HostObjAttributes type)
+        {
+            var layers = type.GetCompoundStructure().GetLayers();
+            type.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(layers.Concat(new[] { layers[0] }).ToList()));
+        }
+
         [Fact]
         public void ReportsTheOperationsOfEachHandler()
         {
@@ -70,15 +79,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ColoursWindLoadsByTheCountOfDistinctRoundedPulls()
+        public void ColoursEachDistinctRoundedPullWithItsOwnMaterial()
         {
-            // 0.75 and then 0.5 again: a repeated pull takes the count so far, not its first colour;
-            // 0.5004 rounds to 0.5; twelve distinct pulls stop at LOAD_11.
+            // 0.75 and then 0.5 again: a repeated pull keeps its first colour; 0.5004 rounds to 0.5;
+            // twelve distinct pulls stop at LOAD_11.
             var pulls = new[] { 0.5, 0.75, 0.5, 0.5004 }.Concat(Enumerable.Range(1, 10).Select(i => 1 + i / 10.0));
             var ids = session.PlaceObjects(DetailsType.HasGeometry, pulls.Select(p => Session.WindLoad(p, 0.2)).ToList());
 
             var colours = ids.Select(id => Placed(id).MaterialName).ToList();
-            Assert.Equal(new[] { "LOAD_01", "LOAD_02", "LOAD_02", "LOAD_02", "LOAD_03", "LOAD_04", "LOAD_05", "LOAD_06" }, colours.Take(8));
+            Assert.Equal(new[] { "LOAD_01", "LOAD_02", "LOAD_01", "LOAD_01", "LOAD_03", "LOAD_04", "LOAD_05", "LOAD_06" }, colours.Take(8));
             Assert.Equal(new[] { "LOAD_11", "LOAD_11" }, colours.Skip(12));
             Assert.Equal(" 0.5 kN/m²\n-0.2 kN/m²", Placed(ids[3]).Text);
         }
@@ -151,6 +160,9 @@ namespace Tests
             Assert.Equal(1, info.Geometry.OutlineNormal.Z);
             Assert.Equal(10, faces[0].Outline.Points.Max(p => p.X), 6);
             Assert.True(Guid.TryParse(info.UserData.Properties["guid"], out _));
+
+            RepeatFirstLayer(((Autodesk.Revit.DB.Floor)session.Document.GetElement(new ElementId(int.Parse(info.Header.Id.ToString())))).FloorType);
+            Assert.Equal(new[] { 30.4, 3.8 }, Floor(ALL).Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
         }
 
         [Fact]
@@ -196,6 +208,12 @@ namespace Tests
             Assert.Equal(24.8, info.Quantities.Volume.Net, 6);
             Assert.Equal(new[] { 16.0, 8.0 }, info.Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
             Assert.Equal(6, info.Geometry.Shapes.Single().Faces.Count);
+
+            RepeatFirstLayer(((RoofBase)session.Document.GetElement(new ElementId(int.Parse(info.Header.Id.ToString())))).RoofType);
+            var repeated = new TRoofInfo();
+            repeated.Header.Id = info.Header.Id;
+            session.Roofs.GetRoofInfo(ALL, ref repeated);
+            Assert.Equal(new[] { 32.0, 8.0 }, repeated.Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
         }
     }
 

@@ -177,12 +177,11 @@ namespace Solveria.Addon.Element
                                 CreateModelText($" {Math.Round(pull, WIND_LOAD_DIGITS)} kN/m²\n-{Math.Round(push, WIND_LOAD_DIGITS)} kN/m²", familyFactory, sketchPlane, document)
                                 );
 
-                            // Colour index is the count of distinct rounded pull loads seen so far
-                            // in this batch, capped at 11. For example, with pulls 0.5, 0.75 and
-                            // 0.5, the third item gets LOAD_03, the second item's colour. It does
-                            // not get the colour first given to 0.5, and the fourteenth distinct
-                            // load still gets LOAD_11.
-                            var loadStep = Math.Min(MAX_LOAD_COLOURS, listOfLoads.Count);
+                            // Colour index is the place of the rounded pull load among the
+                            // distinct loads of this batch, capped at 11. For example, with pulls
+                            // 0.5, 0.75 and 0.5, the third item gets LOAD_01, the colour first
+                            // given to 0.5, and the fourteenth distinct load still gets LOAD_11.
+                            var loadStep = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(positivePull) + 1);
                             material = document.FindElementIdByName<Autodesk.Revit.DB.Material>($"LOAD_{loadStep:00}");
                         }
 
@@ -278,6 +277,14 @@ namespace Solveria.Addon.Element
                 }
                 catch (Exception err)
                 {
+                    // A rolled-back transaction leaves the cached family document out of step with
+                    // its list of created ids, so the next item with this template opens it anew.
+                    if (workingFamilies.TryGetValue(familyTemplate, out var failedDoc))
+                    {
+                        failedDoc.Document.Close(false);
+                        workingFamilies.Remove(familyTemplate);
+                    }
+
                     System.Windows.MessageBox.Show(err.Message);
                 }
 

@@ -67,14 +67,15 @@ namespace Solveria.Addon.Element
                     {
                         if (cs != null)
                         {
+                            var reportedMaterials = new HashSet<ElementId>();
                             foreach (var layer in cs.GetLayers())
                             {
                                 var materialId = layer.MaterialId;
                                 // Layers without a material are not reported.
-                                if (materialId != ElementId.InvalidElementId)
+                                if (materialId != ElementId.InvalidElementId && reportedMaterials.Add(materialId))
                                 {
-                                    // Layers sharing a material each add a record, and every
-                                    // record carries that material's whole volume and area.
+                                    // Layers sharing a material add one record, which carries that
+                                    // material's whole volume and area.
                                     info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                     {
                                         BuildingMaterialId = materialId.ToString(),

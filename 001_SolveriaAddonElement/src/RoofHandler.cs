@@ -60,13 +60,13 @@ namespace Solveria.Addon.Element
                     {
                         if (cs != null)
                         {
+                            var reportedMaterials = new HashSet<ElementId>();
                             foreach (var layer in cs.GetLayers())
                             {
                                 var materialId = layer.MaterialId;
                                 // Layers without a material are skipped. A material repeated
-                                // across layers adds repeated records, each with the material's
-                                // full totals.
-                                if (materialId != ElementId.InvalidElementId)
+                                // across layers adds one record, with the material's full totals.
+                                if (materialId != ElementId.InvalidElementId && reportedMaterials.Add(materialId))
                                 {
                                     info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                     {

@@ -202,9 +202,10 @@ namespace Solveria.Addon.Element
                                     famFac, sketchPlane, famDoc)
                                 );
 
-                            // The colour index is the count of distinct loads seen so far, capped:
-                            // the 3rd new load gives "LOAD_03", the 15th still "LOAD_11".
-                            var loadNumber = Math.Min(MAX_LOAD_COLOURS, listOfLoads.Count);
+                            // The colour index is the load's place among the distinct loads,
+                            // capped: the 3rd new load gives "LOAD_03", the 15th still "LOAD_11",
+                            // and a repeated load its first colour.
+                            var loadNumber = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(strongLoadRounded) + 1);
 
                             famMaterial = Solveria.Common.Utils.FindElementIdByName<Material>(famDoc, string.Format("LOAD_{0:00}", loadNumber));
 
@@ -299,6 +300,14 @@ namespace Solveria.Addon.Element
                 }
                 catch (Exception e)
                 {
+                    // A rolled-back transaction leaves the cached family document out of step with
+                    // its list of created ids, so the next item with this template opens it anew.
+                    OpenedDocument failedDocument;
+                    if (workingFamilies.TryGetValue(family, out failedDocument))
+                    {
+                        failedDocument.Document.Close(false);
+                        workingFamilies.Remove(family);
+                    }
                     MessageBox.Show(e.Message);
                 }
                 // Runs after the try/catch, so progress advances even when placing failed.

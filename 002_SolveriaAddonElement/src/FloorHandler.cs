@@ -56,11 +56,13 @@ namespace Solveria.Addon.Element
                         if (compoundStructure != null)
                         {
                             var layers = compoundStructure.GetLayers();
+                            var reportedMaterials = new HashSet<ElementId>();
                             foreach (var layer in layers)
                             {
                                 var materialId = layer.MaterialId;
-                                // Layers without a material give no layer quantity.
-                                if (materialId == ElementId.InvalidElementId)
+                                // Layers without a material give no layer quantity; a material gives
+                                // one, with its whole volume and area, however many layers share it.
+                                if (materialId == ElementId.InvalidElementId || !reportedMaterials.Add(materialId))
                                     continue;
                                 info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                 {

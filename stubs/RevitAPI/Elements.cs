@@ -68,10 +68,23 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => elements.TryGetValue(id.IntegerValue, out var element) ? element : null;
 
+        /// <summary>
+        /// Throws, as Revit does, when an id is not an element of this document.
+        /// </summary>
         public void Delete(ICollection<ElementId> elementIds)
         {
             foreach (var id in elementIds)
-                elements.Remove(id.IntegerValue);
+                if (!elements.Remove(id.IntegerValue))
+                    throw new ArgumentException($"Element {id} does not exist in the document.");
+        }
+
+        internal SortedDictionary<int, Element> CopyElements() => new SortedDictionary<int, Element>(elements);
+
+        internal void RestoreElements(SortedDictionary<int, Element> copy)
+        {
+            elements.Clear();
+            foreach (var element in copy)
+                elements.Add(element.Key, element.Value);
         }
 
         /// <summary>
@@ -100,17 +113,28 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Changes apply at once; an uncommitted transaction rolls nothing back.
+    /// Changes apply at once; a transaction disposed without Commit rolls back, as in Revit: the
+    /// document gets back the elements it held at Start (values set on them stay).
     /// </summary>
     public class Transaction : IDisposable
     {
-        public Transaction(Document document) { }
+        private readonly Document document;
+        private SortedDictionary<int, Element> elementsAtStart;
 
-        public void Start(string name) { }
+        public Transaction(Document document)
+        {
+            this.document = document;
+        }
 
-        public void Commit() { }
+        public void Start(string name) => elementsAtStart = document.CopyElements();
 
-        public void Dispose() { }
+        public void Commit() => elementsAtStart = null;
+
+        public void Dispose()
+        {
+            if (elementsAtStart != null)
+                document.RestoreElements(elementsAtStart);
+        }
     }
 
     public class FilteredElementCollector : IEnumerable<Element>, IDisposable
