@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Example;
+using Solveria.Common;
 using SolveRia_Common_CS.Handlers.Element.Definitions;
 using Xunit;
 
@@ -152,7 +153,7 @@ namespace Tests
             Assert.Equal(9, quantities.EdgeSurface.Gross, 6);
             Assert.Equal(new[] { 15.2, 3.8 }, quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
             Assert.All(quantities.CompositeQuantities.Layers, l => Assert.Equal(76, l.Surface, 6));
-            Assert.Equal("Concrete", session.Document.GetElement(new ElementId(int.Parse(quantities.CompositeQuantities.Layers[0].BuildingMaterialId.ToString()))).Name);
+            Assert.Equal("Concrete", session.Document.GetElement(quantities.CompositeQuantities.Layers[0].BuildingMaterialId.ElementId()).Name);
 
             var faces = info.Geometry.Shapes.Single().Faces;
             Assert.Equal(10, faces.Count);
@@ -161,7 +162,7 @@ namespace Tests
             Assert.Equal(10, faces[0].Outline.Points.Max(p => p.X), 6);
             Assert.True(Guid.TryParse(info.UserData.Properties["guid"], out _));
 
-            RepeatFirstLayer(((Autodesk.Revit.DB.Floor)session.Document.GetElement(new ElementId(int.Parse(info.Header.Id.ToString())))).FloorType);
+            RepeatFirstLayer(((Autodesk.Revit.DB.Floor)session.Document.GetElement(info.Header.Id.ElementId())).FloorType);
             Assert.Equal(new[] { 30.4, 3.8 }, Floor(ALL).Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
         }
 
@@ -209,7 +210,7 @@ namespace Tests
             Assert.Equal(new[] { 16.0, 8.0 }, info.Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
             Assert.Equal(6, info.Geometry.Shapes.Single().Faces.Count);
 
-            RepeatFirstLayer(((RoofBase)session.Document.GetElement(new ElementId(int.Parse(info.Header.Id.ToString())))).RoofType);
+            RepeatFirstLayer(((RoofBase)session.Document.GetElement(info.Header.Id.ElementId())).RoofType);
             var repeated = new TRoofInfo();
             repeated.Header.Id = info.Header.Id;
             session.Roofs.GetRoofInfo(ALL, ref repeated);
