@@ -14,7 +14,7 @@ namespace Solveria.Common
         /// <summary>
         /// Area of the exterior face with the openings subtracted.
         /// </summary>
-        public static double BT_NetArea(this HostObject host) => ExteriorFace(host).Area.CovertToM2();
+        public static double BT_NetArea(this HostObject host) => ExteriorFace(host).Area.ConvertToM2();
 
         /// <summary>
         /// [0] the area inside the outer boundary, openings not subtracted; [1] that area times the
@@ -22,17 +22,17 @@ namespace Solveria.Common
         /// </summary>
         public static double[] BT_GrossAreaVolume(this HostObject host)
         {
-            var area = ExporterIFCUtils.ComputeAreaOfCurveLoops(new List<CurveLoop> { OuterBoundary(host) }).CovertToM2();
+            var area = ExporterIFCUtils.ComputeAreaOfCurveLoops(new List<CurveLoop> { OuterBoundary(host) }).ConvertToM2();
             return new[] { area, area * host.BT_Thickness() };
         }
 
         public static double BT_NetVolume(this HostObject host) =>
-            host.get_Geometry(new Options()).OfType<Solid>().Sum(s => s.Volume).CovertToM3();
+            host.get_Geometry(new Options()).OfType<Solid>().Sum(s => s.Volume).ConvertToM3();
 
         /// <summary>
         /// Length of the outer boundary of the exterior face; openings do not count.
         /// </summary>
-        public static double BT_Perimeter(this HostObject host) => OuterBoundary(host).GetExactLength().CovertToM();
+        public static double BT_Perimeter(this HostObject host) => OuterBoundary(host).GetExactLength().ConvertToM();
 
         /// <summary>
         /// The width of all layers of the element's type.
@@ -42,7 +42,7 @@ namespace Solveria.Common
             var type = (HostObjAttributes)host.Document.GetElement(host.GetTypeId());
             using (var structure = type.GetCompoundStructure())
             {
-                return structure.GetWidth().CovertToM();
+                return structure.GetWidth().ConvertToM();
             }
         }
 

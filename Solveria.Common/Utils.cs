@@ -36,10 +36,10 @@ namespace Solveria.Common
 
         public static ElementId ElementId(this TStringId id) => new ElementId(int.Parse(id.ToString()));
 
-        internal static double CovertToM(this double feet) => feet * METRES_PER_FOOT;
+        internal static double ConvertToM(this double feet) => feet * METRES_PER_FOOT;
 
-        public static double CovertToM2(this double squareFeet) => squareFeet * METRES_PER_FOOT * METRES_PER_FOOT;
+        public static double ConvertToM2(this double squareFeet) => squareFeet * METRES_PER_FOOT * METRES_PER_FOOT;
 
-        public static double CovertToM3(this double cubicFeet) => cubicFeet * METRES_PER_FOOT * METRES_PER_FOOT * METRES_PER_FOOT;
+        public static double ConvertToM3(this double cubicFeet) => cubicFeet * METRES_PER_FOOT * METRES_PER_FOOT * METRES_PER_FOOT;
     }
 }

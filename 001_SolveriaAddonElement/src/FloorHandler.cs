@@ -79,8 +79,8 @@ namespace Solveria.Addon.Element
                                     info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                     {
                                         BuildingMaterialId = materialId.ToString(),
-                                        Volume = floor.GetMaterialVolume(materialId).CovertToM3(),
-                                        Surface = floor.GetMaterialArea(materialId, false).CovertToM2()
+                                        Volume = floor.GetMaterialVolume(materialId).ConvertToM3(),
+                                        Surface = floor.GetMaterialArea(materialId, false).ConvertToM2()
                                     });
                                 }
                             }

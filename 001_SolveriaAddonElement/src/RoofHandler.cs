@@ -71,8 +71,8 @@ namespace Solveria.Addon.Element
                                     info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                     {
                                         BuildingMaterialId = materialId.ToString(),
-                                        Volume = roofBase.GetMaterialVolume(materialId).CovertToM3(),
-                                        Surface = roofBase.GetMaterialArea(materialId, false).CovertToM2()
+                                        Volume = roofBase.GetMaterialVolume(materialId).ConvertToM3(),
+                                        Surface = roofBase.GetMaterialArea(materialId, false).ConvertToM2()
                                     });
                                 }
                             }

@@ -67,8 +67,8 @@ namespace Solveria.Addon.Element
                                 info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                 {
                                     BuildingMaterialId = (TStringId) materialId.ToString(),
-                                    Volume = ho.GetMaterialVolume(materialId).CovertToM3(),
-                                    Surface = ho.GetMaterialArea(materialId, false).CovertToM2()
+                                    Volume = ho.GetMaterialVolume(materialId).ConvertToM3(),
+                                    Surface = ho.GetMaterialArea(materialId, false).ConvertToM2()
                                 });
                             }
                         }
