@@ -144,10 +144,10 @@ namespace Solveria.Addon.Element
                         var normal = GetNormal(parameters);
                         // Turns the normal by minus the placement angle so the instance's own
                         // RotateAngle is not applied twice, then tilts it about X by -90°.
-                        var painTransform = Transform.CreateRotation(XYZ.BasisZ, -info.Placement.Angle);
-                        normal = painTransform.OfVector(normal);
-                        painTransform = Transform.CreateRotation(XYZ.BasisX, -Math.PI / 2);
-                        normal = painTransform.OfVector(normal);
+                        var rotation = Transform.CreateRotation(XYZ.BasisZ, -info.Placement.Angle);
+                        normal = rotation.OfVector(normal);
+                        rotation = Transform.CreateRotation(XYZ.BasisX, -Math.PI / 2);
+                        normal = rotation.OfVector(normal);
                         // Sketch plane through the origin spanned by the X axis and the turned
                         // normal; the outline curves must lie in this plane.
                         var plane = Plane.CreateByOriginAndBasis(new XYZ(), new XYZ(1, 0, 0), normal);
@@ -186,26 +186,26 @@ namespace Solveria.Addon.Element
                         else
                         {
                             // no anchor: append wind load text and material of loads
-                            var normalLoad = parameters.GetParameter("iWindLoadPush").RealValue;
-                            var strongLoad = parameters.GetParameter("iWindLoadPull").RealValue;
+                            var pushLoad = parameters.GetParameter("iWindLoadPush").RealValue;
+                            var pullLoad = parameters.GetParameter("iWindLoadPull").RealValue;
 
                             // Loads are compared after rounding to 3 decimals, so 0.8004 and 0.8
                             // count as the same load and colour.
-                            var strongLoadRounded = Math.Round(strongLoad, WIND_LOAD_DIGITS);
+                            var pullLoadRounded = Math.Round(pullLoad, WIND_LOAD_DIGITS);
 
-                            if (!listOfLoads.Contains(strongLoadRounded))
-                                listOfLoads.Add(strongLoadRounded);
+                            if (!listOfLoads.Contains(pullLoadRounded))
+                                listOfLoads.Add(pullLoadRounded);
 
                             openedDocument.CreatedElementsIds.Add(
                                 CreateModelText(
-                                    string.Format(" {0} kN/m²\n-{1} kN/m²", Math.Round(strongLoad, WIND_LOAD_DIGITS), Math.Round(normalLoad, WIND_LOAD_DIGITS)),
+                                    string.Format(" {0} kN/m²\n-{1} kN/m²", Math.Round(pullLoad, WIND_LOAD_DIGITS), Math.Round(pushLoad, WIND_LOAD_DIGITS)),
                                     famFac, sketchPlane, famDoc)
                                 );
 
                             // The colour index is the load's place among the distinct loads,
                             // capped: the 3rd new load gives "LOAD_03", the 15th still "LOAD_11",
                             // and a repeated load its first colour.
-                            var loadNumber = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(strongLoadRounded) + 1);
+                            var loadNumber = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(pullLoadRounded) + 1);
 
                             famMaterial = Solveria.Common.Utils.FindElementIdByName<Material>(famDoc, string.Format("LOAD_{0:00}", loadNumber));
 
@@ -221,8 +221,8 @@ namespace Solveria.Addon.Element
                             );
 
                         // position in coordination system -> first in negative axis and then in positive axis (0.8 mm in total)
-                        ex.StartOffset = -0.8 / 304.8 * 0.5;
-                        ex.EndOffset = 0.8 / 304.8 * 0.5;
+                        ex.StartOffset = -EXTRUSION / 2;
+                        ex.EndOffset = EXTRUSION / 2;
 
                         ex.Subcategory = famDoc.Settings.Categories[BuiltInCategory.OST_GenericModel].SubCategories[ETICS_CATEGORY];
                         
@@ -241,7 +241,7 @@ namespace Solveria.Addon.Element
                     var parentDoc = baseHandler.App.ActiveUIDocument.Document;
                     // Loads the current family document state; each call gets a distinct family
                     // because it is renamed just after.
-                    var famSymbol = famDoc.LoadFamily(parentDoc);
+                    var loadedFamily = famDoc.LoadFamily(parentDoc);
                     using (var t = new Transaction(parentDoc))
                     {
                         t.Start("Place family instance");
@@ -250,9 +250,9 @@ namespace Solveria.Addon.Element
                         // Guid, so repeated loads never clash; the path is removed below.
                         string name = family.Replace(RFT_EXT, "_" + Guid.NewGuid().ToString());
                         name = name.Substring(name.LastIndexOf('\\') + 1);
-                        famSymbol.Name = name;
+                        loadedFamily.Name = name;
 
-                        ElementId symId = famSymbol.GetFamilySymbolIds().FirstOrDefault();
+                        ElementId symId = loadedFamily.GetFamilySymbolIds().FirstOrDefault();
 
                         if (symId != null && symId != ElementId.InvalidElementId)
                         {
@@ -279,9 +279,9 @@ namespace Solveria.Addon.Element
                             var dataArray = new List<FamilyInstanceCreationData>();
                             dataArray.Add(data);
 
-                            var ids2 = parentDoc.Create.NewFamilyInstances2(dataArray);
+                            var instanceIds = parentDoc.Create.NewFamilyInstances2(dataArray);
 
-                            var familyInstance = parentDoc.GetElement(ids2.First()) as FamilyInstance;
+                            var familyInstance = parentDoc.GetElement(instanceIds.First()) as FamilyInstance;
 
                             // The computed host area is copied into the type's area parameter only
                             // when positive; the parameter name depends on the language.
@@ -358,7 +358,7 @@ namespace Solveria.Addon.Element
 
         private ElementId CreateModelText(string text, FamilyItemFactory factory, SketchPlane sketchPlane, Document familyDoc)
         {
-            ModelText mt = factory.NewModelText(text, null, sketchPlane, new XYZ(0, 0, 0), HorizontalAlign.Center, 1 / 304.8 * 1.6);
+            ModelText mt = factory.NewModelText(text, null, sketchPlane, new XYZ(0, 0, 0), HorizontalAlign.Center, 2 * EXTRUSION);
             mt.Subcategory = familyDoc.Settings.Categories[BuiltInCategory.OST_GenericModel].SubCategories[ETICS_CATEGORY_TAG];
             return mt.Id;
         }
@@ -438,17 +438,14 @@ namespace Solveria.Addon.Element
         {
             // The template path is resource dir + version + "\BT_ETICS_<lang>.rft", falling back
             // to English when the language file is missing.
-            var path = string.Format("{0}{3}\\{1}_{2}.rft",
+            var path = string.Format("{0}{1}\\BT_ETICS_{2}.rft",
                     Common.Settings.AssemblyResourcesDir,
-                    "BT_ETICS",
-                    lang,
-                    Common.Settings.Version);
+                    Common.Settings.Version,
+                    lang);
 
             if (!File.Exists(path))
-                path = string.Format("{0}{3}\\{1}_{2}.rft",
+                path = string.Format("{0}{1}\\BT_ETICS_en.rft",
                     Common.Settings.AssemblyResourcesDir,
-                    "BT_ETICS",
-                    "en",
                     Common.Settings.Version);
 
             if (!File.Exists(path))
@@ -459,9 +456,8 @@ namespace Solveria.Addon.Element
 
         protected static string GetWindloadTemplateFamily()
         {
-            var path = string.Format("{0}{2}\\{1}.rft",
+            var path = string.Format("{0}{1}\\BT_LOAD.rft",
                     Common.Settings.AssemblyResourcesDir,
-                    "BT_LOAD",
                     Common.Settings.Version);
 
             if (!File.Exists(path))
