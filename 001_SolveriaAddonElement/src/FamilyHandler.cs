@@ -167,10 +167,10 @@ namespace Solveria.Addon.Element
                             // Rounding to three digits before the duplicate check makes 0.4999 and
                             // 0.5001 count as one load, 0.5. That value is then shown on the
                             // label.
-                            var positivePull = Math.Round(pull, WIND_LOAD_DIGITS);
-                            if (!listOfLoads.Contains(positivePull))
+                            var roundedPull = Math.Round(pull, WIND_LOAD_DIGITS);
+                            if (!listOfLoads.Contains(roundedPull))
                             {
-                                listOfLoads.Add(positivePull);
+                                listOfLoads.Add(roundedPull);
                             }
 
                             aDoc.CreatedElementsIds.Add(
@@ -181,7 +181,7 @@ namespace Solveria.Addon.Element
                             // distinct loads of this batch, capped at 11. For example, with pulls
                             // 0.5, 0.75 and 0.5, the third item gets LOAD_01, the colour first
                             // given to 0.5, and the fourteenth distinct load still gets LOAD_11.
-                            var loadStep = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(positivePull) + 1);
+                            var loadStep = Math.Min(MAX_LOAD_COLOURS, listOfLoads.IndexOf(roundedPull) + 1);
                             material = document.FindElementIdByName<Autodesk.Revit.DB.Material>($"LOAD_{loadStep:00}");
                         }
 
@@ -225,7 +225,6 @@ namespace Solveria.Addon.Element
                         var symbolIds = family.GetFamilySymbolIds();
                         ElementId symbolId = symbolIds.FirstOrDefault();
 
-                        var symbolIdList = family.GetFamilySymbolIds();
                         if (symbolId != null && symbolId != ElementId.InvalidElementId)
                         {
                             FamilySymbol symbol = targetDoc.GetElement(symbolId) as FamilySymbol;
@@ -355,8 +354,8 @@ namespace Solveria.Addon.Element
         /// </summary>
         CurveArrArray GetObjectCurves(TObjectParameters parameters)
         {
-            TObjectParameter processingPolygon = parameters.GetParameter("polygonsarray");
-            if (processingPolygon == null)
+            TObjectParameter polygonsArray = parameters.GetParameter("polygonsarray");
+            if (polygonsArray == null)
             {
                 return null;
             }
@@ -369,21 +368,21 @@ namespace Solveria.Addon.Element
              */
 
             Point3D startingPoint = default(Point3D);
-            Point3D lastPointPlusOne = default(Point3D);
+            Point3D lastPoint = default(Point3D);
             double lastPolyNumber = -1;
 
 
             CurveArrArray polygons = new CurveArrArray();
             CurveArray polygon = null;
-            for (int i = 0; i < processingPolygon.Real2DArray.GetLength(0); i++)
+            for (int i = 0; i < polygonsArray.Real2DArray.GetLength(0); i++)
             {
-                int polygonIdx = (int)processingPolygon.Real2DArray[i, 0];
+                int polygonIdx = (int)polygonsArray.Real2DArray[i, 0];
 
                 if (polygonIdx == 0) break;
 
-                var p = new Point3D(processingPolygon.Real2DArray[i, 1],
-                                    processingPolygon.Real2DArray[i, 2],
-                                    processingPolygon.Real2DArray[i, 3]);
+                var p = new Point3D(polygonsArray.Real2DArray[i, 1],
+                                    polygonsArray.Real2DArray[i, 2],
+                                    polygonsArray.Real2DArray[i, 3]);
 
                 // A new polygon number closes the previous loop with an edge from its last point
                 // back to its first point, then starts a new loop.
@@ -391,7 +390,7 @@ namespace Solveria.Addon.Element
                 {
                     if (polygon != null)
                     {
-                        polygon.Append(Line.CreateBound(lastPointPlusOne.ToInternalXYZ(), startingPoint.ToInternalXYZ()));
+                        polygon.Append(Line.CreateBound(lastPoint.ToInternalXYZ(), startingPoint.ToInternalXYZ()));
                         polygons.Append(polygon);
                     }
 
@@ -404,7 +403,7 @@ namespace Solveria.Addon.Element
 
                 if (polygon != null)
                 {
-                    polygon.Append(Line.CreateBound(lastPointPlusOne.ToInternalXYZ(), p.ToInternalXYZ()));
+                    polygon.Append(Line.CreateBound(lastPoint.ToInternalXYZ(), p.ToInternalXYZ()));
                 }
                 else
                 {
@@ -414,11 +413,11 @@ namespace Solveria.Addon.Element
                     polygon = new CurveArray();
                 }
 
-                lastPointPlusOne = p;
+                lastPoint = p;
             }
 
             // This closes and appends the final loop, which is never closed inside the loop body.
-            var l = Line.CreateBound(lastPointPlusOne.ToInternalXYZ(), startingPoint.ToInternalXYZ());
+            var l = Line.CreateBound(lastPoint.ToInternalXYZ(), startingPoint.ToInternalXYZ());
             polygon.Append(l);
             polygons.Append(polygon);
 
@@ -452,11 +451,11 @@ namespace Solveria.Addon.Element
         /// </summary>
         protected static string GetAnchorTemplateFamily(string lang)
         {
-            string result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\{"BT_ETICS"}_{lang}.rft";
+            string result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\BT_ETICS_{lang}.rft";
 
             if (!File.Exists(result))
             {
-                result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\{"BT_ETICS"}_{"en"}.rft";
+                result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\BT_ETICS_en.rft";
             }
 
             if (!File.Exists(result))
@@ -469,7 +468,7 @@ namespace Solveria.Addon.Element
 
         protected static string GetWindloadTemplateFamily()
         {
-            string result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\{"BT_LOAD"}.rft";
+            string result = $@"{Solveria.Common.Settings.AssemblyResourcesDir}{Solveria.Common.Settings.Version}\BT_LOAD.rft";
 
             if (!File.Exists(result))
             {
