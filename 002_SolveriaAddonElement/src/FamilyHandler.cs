@@ -374,44 +374,44 @@ namespace Solveria.Addon.Element
             { return null; }
             else
             {
-                var p1 = new Point3D();
-                var p2 = new Point3D();
-                var idx = -1;
+                var firstPoint = new Point3D();
+                var lastPoint = new Point3D();
+                var lastPolygonIdx = -1;
                 var ret = new CurveArrArray();
                 CurveArray cur = null;
                 for(var i = 0; i < param.Real2DArray.GetLength(0); i++)
                 {
-                    var iIdx = (int) param.Real2DArray[i, 0];
-                    if (iIdx == 0)
+                    var polygonIdx = (int) param.Real2DArray[i, 0];
+                    if (polygonIdx == 0)
                         break;
                     var point = new Point3D(param.Real2DArray[i, 1], param.Real2DArray[i, 2], param.Real2DArray[i, 3]);
                     // On a new index the previous polygon is closed and stored, and this point
                     // becomes the first point of the next polygon.
-                    if (idx != iIdx)
+                    if (lastPolygonIdx != polygonIdx)
                     {
                         if (cur != null)
                         {
                             // close polygon
-                            cur.Append(Autodesk.Revit.DB.Line.CreateBound(p2.ToInternalXYZ(), p1.ToInternalXYZ()));
+                            cur.Append(Autodesk.Revit.DB.Line.CreateBound(lastPoint.ToInternalXYZ(), firstPoint.ToInternalXYZ()));
                             ret.Append(cur);
                         }
-                        p1 = point;
-                        idx = iIdx;
+                        firstPoint = point;
+                        lastPolygonIdx = polygonIdx;
                         cur = null;
                         
                     }
                     if (cur != null)
                     {
-                        cur.Append(Autodesk.Revit.DB.Line.CreateBound(p2.ToInternalXYZ(), point.ToInternalXYZ()));
+                        cur.Append(Autodesk.Revit.DB.Line.CreateBound(lastPoint.ToInternalXYZ(), point.ToInternalXYZ()));
                     }
                     else
                     {
                         cur = new CurveArray();
                     }
-                    p2 = point;
+                    lastPoint = point;
                 }
                 // close polygon
-                var c = Autodesk.Revit.DB.Line.CreateBound(p2.ToInternalXYZ(), p1.ToInternalXYZ());
+                var c = Autodesk.Revit.DB.Line.CreateBound(lastPoint.ToInternalXYZ(), firstPoint.ToInternalXYZ());
                 cur.Append(c);
                 ret.Append(cur);
                 return ret;
