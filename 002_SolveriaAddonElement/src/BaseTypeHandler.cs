@@ -42,16 +42,16 @@ namespace Solveria.Addon.Element
             info.Header.FloorIndex = ho.LevelId.IntegerValue;
 
 
-            // An IntegerValue of -1 is ElementId.InvalidElementId, meaning the element is in no
-            // group; the group id is left unset then.
-            if (ho.GroupId.IntegerValue != -1)
+            // ElementId.InvalidElementId means the element is in no group; the group id is left
+            // unset then.
+            if (ho.GroupId != ElementId.InvalidElementId)
             {
                 info.Header.GroupId = (TStringId) ho.GroupId.IntegerValue;
             }
 
             // Any valid demolished phase marks the element as demolished and stores the phase id
             // as the renovation filter.
-            if (ho.DemolishedPhaseId.IntegerValue != -1)
+            if (ho.DemolishedPhaseId != ElementId.InvalidElementId)
             {
                 info.Header.RenovationStatus = TRenovationStatus.DemolishedQuestioned;
                 info.Header.RenovationFilterId = (TStringId) ho.DemolishedPhaseId.IntegerValue;
@@ -164,16 +164,16 @@ namespace Solveria.Addon.Element
                         // SortCurveLoops groups the face loops so each inner list is one outer
                         // loop with its holes, giving one Poly3D per group.
                         IList<IList<CurveLoop>> curveLoops = ExporterIFCUtils.SortCurveLoops(face.GetEdgesAsCurveLoops());
-                        foreach (IList<CurveLoop> curveLoop1 in curveLoops)
+                        foreach (IList<CurveLoop> loopGroup in curveLoops)
                         {
                             using (Poly3D poly = new Poly3D())
                             {
                                 poly.NormalVector = normal.ToPoint3D();
-                                foreach (CurveLoop curveLoop2 in curveLoop1)
+                                foreach (CurveLoop curveLoop in loopGroup)
                                 {
                                     using (Path3D path3D = new Path3D())
                                     {
-                                        foreach (Curve curve in curveLoop2)
+                                        foreach (Curve curve in curveLoop)
                                         {
                                             // Only end points are appended; in a closed loop each
                                             // end point is the next curve's start, so every vertex
@@ -182,7 +182,7 @@ namespace Solveria.Addon.Element
                                             path3D.Append(endPoint.ToMetricPoint3D());
                                         }
                                         // winding determines which loops are outer/holes
-                                        var winding = curveLoop2.IsCounterclockwise(normal);
+                                        var winding = curveLoop.IsCounterclockwise(normal);
                                         if (!winding)
                                         {
                                             // A clockwise loop relative to the face normal is a

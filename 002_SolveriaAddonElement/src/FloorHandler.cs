@@ -66,7 +66,7 @@ namespace Solveria.Addon.Element
                                     continue;
                                 info.Quantities.CompositeQuantities.AddLayer(new TLayerQuantity
                                 {
-                                    BuildingMaterialId = (TStringId) materialId.ToString(),
+                                    BuildingMaterialId = materialId.ToString(),
                                     Volume = ho.GetMaterialVolume(materialId).ConvertToM3(),
                                     Surface = ho.GetMaterialArea(materialId, false).ConvertToM2()
                                 });
