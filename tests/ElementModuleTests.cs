@@ -37,6 +37,14 @@ namespace Tests
             return info;
         }
 
+        private TRoofInfo Roof()
+        {
+            var info = new TRoofInfo();
+            info.Header.Id = session.Roofs.ListRoofs().Single();
+            session.Roofs.GetRoofInfo(ALL, ref info);
+            return info;
+        }
+
         /// <summary>
         /// Gives the type one more layer, of its first layer's width and material.
         /// </summary>
@@ -200,9 +208,7 @@ namespace Tests
         [Fact]
         public void ListsAndExportsRoofs()
         {
-            var info = new TRoofInfo();
-            info.Header.Id = session.Roofs.ListRoofs().Single();
-            session.Roofs.GetRoofInfo(ALL, ref info);
+            var info = Roof();
 
             // 10 x 8 m, 0.31 m thick; the 0.01 m layer without material is not reported.
             Assert.Equal(80, info.Quantities.TopSurface.Gross, 6);
@@ -211,10 +217,7 @@ namespace Tests
             Assert.Equal(6, info.Geometry.Shapes.Single().Faces.Count);
 
             RepeatFirstLayer(((RoofBase)session.Document.GetElement(info.Header.Id.ElementId())).RoofType);
-            var repeated = new TRoofInfo();
-            repeated.Header.Id = info.Header.Id;
-            session.Roofs.GetRoofInfo(ALL, ref repeated);
-            Assert.Equal(new[] { 32.0, 8.0 }, repeated.Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
+            Assert.Equal(new[] { 32.0, 8.0 }, Roof().Quantities.CompositeQuantities.Layers.Select(l => Math.Round(l.Volume, 6)));
         }
     }
 
